@@ -40,7 +40,7 @@ internal sealed class AppDomain {
 	}
 
 	public Assembly[] GetAssemblies() {
-		return new List<Assembly>().ToArray();
+		return GetAssemblyListAsync().Result.ToArray();
 	}
 
 	private async Task<IEnumerable<Assembly>> GetAssemblyListAsync() {
@@ -50,7 +50,7 @@ internal sealed class AppDomain {
 
 		foreach (StorageFile file in files) {
 			if (file.FileType == ".dll" || file.FileType == ".exe") {
-				var name = new AssemblyName { Name = file.Name };
+				var name = new AssemblyName { Name = file.Name.Substring(0, file.Name.Length - file.FileType.Length) };
 				var assembly = Assembly.Load(name);
 				assemblies.Add(assembly);
 			}

@@ -173,7 +173,7 @@ namespace Xamarin.InsightsCore
 
 		public Stream GetCompressedStream(Stream stream, CompressionMode compressionMode)
 		{
-			throw new NotImplementedException("GZipStream is not supported on this platform");
+			return CompressionHandler.GetCompressedStream(stream, compressionMode);
 		}
 
 		public IWebPoster CreateWebPoster()
@@ -355,12 +355,14 @@ namespace Xamarin.InsightsCore
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void LogDebug(string message)
 		{
+			System.Diagnostics.Debug.WriteLine(message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void LogWarning(string message)
 		{
 			message = "Warning: " + message;
+			System.Diagnostics.Debug.WriteLine(message);
 		}
 	}
 }

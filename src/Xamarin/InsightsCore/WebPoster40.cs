@@ -19,11 +19,11 @@ namespace Xamarin.InsightsCore
 		static Task<WebResponse> Submit(WebRequest request, string json, WebPosterCompression compressionType = WebPosterCompression.None)
 		{
 			return Task.Factory.StartNew(() => {
-				request.BeginGetRequestStream(result => {
-					using(var stream = request.EndGetRequestStream(result)) {
+				if (request.Method != "GET") {
+					using(var stream = Task.Factory.FromAsync<Stream>(request.BeginGetRequestStream, request.EndGetRequestStream, null).Result) {
 						WriteStringToStream(stream, json, compressionType);
 					}
-				}, null);
+				}
 
 				return Task.Factory.FromAsync<WebResponse>(request.BeginGetResponse, response => request.EndGetResponse(response), null).Result;
 			});
@@ -74,7 +74,7 @@ namespace Xamarin.InsightsCore
 				}
 				return dictionary;
 
-			} catch (WebException) {
+			} catch (AggregateException ex) when (ex.GetBaseException() is WebException) {
 				// this usually only means they don't have their project key in settings
 				return new Dictionary<string, string> ();
 			}
@@ -95,8 +95,6 @@ namespace Xamarin.InsightsCore
 				using (var compressor = Device.PlatformServices.GetCompressedStream (stream, CompressionMode.Compress)) {
 					compressor.Write (rawBytes, 0, rawBytes.Length);
 				}
-
-				stream.Flush ();
 				break;
 
 			default:

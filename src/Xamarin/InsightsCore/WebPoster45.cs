@@ -90,7 +90,7 @@ namespace Xamarin.InsightsCore
 					stream.Write(bytes, 0, bytes.Length);
 					if (stream != memo)
 						stream.Dispose ();
-					var streamContent = new StreamContent (memo);
+					var streamContent = new StreamContent (new MemoryStream (memo.ToArray ()));
 					streamContent.Headers.ContentType = new MediaTypeHeaderValue ("application/x-gzip");
 					return streamContent;
 				default:

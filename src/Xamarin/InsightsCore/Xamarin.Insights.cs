@@ -761,13 +761,25 @@ namespace Xamarin.InsightsCore
         public static System.Threading.Tasks.Task Delay(int milliseconds, CancellationToken cancellationToken)
         {
             var tcs = new System.Threading.Tasks.TaskCompletionSource<object>();
-            new System.Threading.Timer(obj =>
+            System.Threading.Timer timer = null;
+            timer = new System.Threading.Timer(obj =>
             {
+                lock (TimersHashSetLock)
+                {
+                    TimersHashSet.Remove(timer);
+                }
+                timer.Dispose();
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     tcs.TrySetResult(null);
                 }
-            }, null, 0, Timeout.Infinite).Change(milliseconds, Timeout.Infinite);
+            }, null, Timeout.Infinite, Timeout.Infinite);
+            // The set holds the timer until it fires, so it is not collected before then.
+            lock (TimersHashSetLock)
+            {
+                TimersHashSet.Add(timer);
+            }
+            timer.Change(milliseconds, Timeout.Infinite);
             return tcs.Task;
         }
 

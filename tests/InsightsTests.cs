@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using Windows.Storage;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Xamarin.InsightsCore;
@@ -138,6 +140,26 @@ namespace Tests
 
                 Assert.Contains("\"Identifier\": \"big\"", harness.Received());
                 Assert.DoesNotContain("\"Identifier\": \"next\"", harness.Received());
+            }
+        }
+
+        [Fact]
+        public void FailedSaveReleasesTheJournalLock()
+        {
+            using (var harness = new Harness())
+            {
+                harness.Initialize("key-8");
+                var api = Device.Core.Api;
+                var folder = Path.Combine(Path.GetTempPath(), "reporting-tests", Guid.NewGuid().ToString("N"));
+                ApplicationData.Current.LocalFolder = new StorageFolder(folder);
+                Directory.Delete(folder);
+                File.WriteAllText(folder, "not a folder");
+
+                Assert.ThrowsAny<Exception>(() => api.Save().Wait());
+
+                var thread = new Thread(() => api.CacheApi("track", 1, new Track("", "after", null)));
+                thread.Start();
+                Assert.True(thread.Join(5000));
             }
         }
     }

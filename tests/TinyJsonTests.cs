@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Xamarin.InsightsCore;
 using Xamarin.InsightsCore.Json;
@@ -7,6 +8,13 @@ namespace Tests
 {
     public class TinyJsonTests
     {
+        public class ThrowingGetter
+        {
+            public int A => 1;
+            public int B => throw new InvalidOperationException();
+            public int C => 3;
+        }
+
         [Fact]
         public void SerializeDispatchesOnEachValueType()
         {
@@ -36,6 +44,8 @@ namespace Tests
             Assert.StartsWith("{\"Uid\": \"u1\",\"Data\": null,\"Time\": ", json);
             Assert.EndsWith(",\"getType\": \"Xamarin.InsightsCore.Json.Identity\"}", json);
             Assert.DoesNotContain("ApiRevision", json);
+
+            Assert.Equal("{\"A\": 1,\"C\": 3,\"getType\": \"Tests.TinyJsonTests+ThrowingGetter\"}", TinyJson.Serialize(new ThrowingGetter()));
         }
 
         [Fact]
@@ -43,7 +53,7 @@ namespace Tests
         {
             var nested = new List<object> { new List<object> { new List<object> { 1 } } };
 
-            Assert.Equal("[[X-Xamarin-MaxRecursionLevelReached]]", TinyJson.Serialize(nested, 2));
+            Assert.Equal("[[\"X-Xamarin-MaxRecursionLevelReached\"]]", TinyJson.Serialize(nested, 2));
         }
     }
 }

@@ -143,7 +143,7 @@ namespace Xamarin.InsightsCore
 
 		public bool IsBackgrounded()
 		{
-			return this.suspendManager.IsBackgrounded;
+			return this.suspendManager != null && this.suspendManager.IsBackgrounded;
 		}
 
 		public string GetDeviceId()

@@ -53,6 +53,7 @@ namespace Xamarin.InsightsCore
 
 			var webResponse = response.Result;
 			Device.PlatformServices.LogDebug ("response headers: " + webResponse.Headers);
+			webResponse.Dispose ();
 		}
 
 		public IDictionary<string, string> TestPing (string host)

@@ -46,9 +46,8 @@ namespace Xamarin.InsightsCore
         }
 
         /// <summary>
-        /// Written in place of a value when the recursion budget reaches zero; SerializeObject
-        /// writes it as a quoted JSON string, while SerializeEnumerable and SerializeDictionary
-        /// append it bare.
+        /// Written in place of a value when the recursion budget reaches zero; SerializeObject,
+        /// SerializeEnumerable and SerializeDictionary all write it as a quoted JSON string.
         /// </summary>
         internal const string MaxRecursionLevelReached = "X-Xamarin-MaxRecursionLevelReached";
         /// <summary>
@@ -226,6 +225,7 @@ namespace Xamarin.InsightsCore
 
                     if (ignorableClassKeys == null || !ignorableClassKeys.Match(property.Name).Success)
                     {
+                        var length = builder.Length;
                         try
                         {
                             if (!comma && builder != null)
@@ -249,6 +249,7 @@ namespace Xamarin.InsightsCore
                         }
                         catch (Exception)
                         {
+                            builder.Length = length;
                         }
                     }
                 }
@@ -294,6 +295,7 @@ namespace Xamarin.InsightsCore
 
                     if (ignorableClassKeys == null || !ignorableClassKeys.Match(field.Name).Success)
                     {
+                        var length = builder.Length;
                         try
                         {
                             if (!comma)
@@ -313,6 +315,7 @@ namespace Xamarin.InsightsCore
                         }
                         catch (Exception)
                         {
+                            builder.Length = length;
                         }
                     }
                 }
@@ -338,7 +341,7 @@ namespace Xamarin.InsightsCore
 
         /// <summary>
         /// Writes a dictionary key's text without quotes, since the caller supplies them. Strings
-        /// are appended as they are, not passed through Escape, and numeric and char keys are
+        /// are passed through Escape, and numeric and char keys are
         /// appended by value. Any other key becomes its text, a hyphen and its hash code. For
         /// example, an object whose text is "Foo" and whose hash code is 42 gives Foo-42, so keys
         /// with equal text but different hash codes stay apart.
@@ -347,7 +350,7 @@ namespace Xamarin.InsightsCore
         {
             if (key is string)
             {
-                builder.Append((string)key);
+                Escape(ref builder, (string)key);
             }
             else if (key is Int32 || key is Int64 || key is float || key is double || key is byte || key is sbyte || key is char || key is decimal || key is uint || key is ulong || key is short || key is ushort)
             {
@@ -531,14 +534,14 @@ namespace Xamarin.InsightsCore
         /// <summary>
         /// Writes the items as a JSON array, each with one less recursion level. The count check
         /// runs before each write, so at most 1025 items appear: items 0 through 1024 are written
-        /// and the next one ends the loop. A spent budget appends the marker with no quotes and no
+        /// and the next one ends the loop. A spent budget writes the quoted marker with no
         /// brackets.
         /// </summary>
         private static void SerializeEnumerable(ref System.Text.StringBuilder builder, IEnumerable enumerator, uint recursionLevel = uint.MaxValue, int indent = 0, JsonOptions options = JsonOptions.None)
         {
             if (recursionLevel < 1)
             {
-                builder.Append(MaxRecursionLevelReached);
+                SerializeString(ref builder, MaxRecursionLevelReached);
                 return;
             }
 
@@ -583,7 +586,7 @@ namespace Xamarin.InsightsCore
         {
             if (recursionLevel < 1)
             {
-                builder.Append(MaxRecursionLevelReached);
+                SerializeString(ref builder, MaxRecursionLevelReached);
                 return;
             }
 
@@ -789,8 +792,10 @@ namespace Xamarin.InsightsCore
         /// </summary>
         public static void Sleep(int milliseconds)
         {
-            var mrse = new ManualResetEvent(false);
-            mrse.WaitOne(milliseconds);
+            using (var mrse = new ManualResetEvent(false))
+            {
+                mrse.WaitOne(milliseconds);
+            }
         }
 
         /// <summary>
@@ -957,8 +962,14 @@ namespace Xamarin.InsightsCore
                     return;
                 }
 
-                IOWriter.WriteDiskImage(journal.JournalName, journal.JsonRepresentation);
-                Monitor.Exit(journalLock);
+                try
+                {
+                    IOWriter.WriteDiskImage(journal.JournalName, journal.JsonRepresentation);
+                }
+                finally
+                {
+                    Monitor.Exit(journalLock);
+                }
             });
         }
 

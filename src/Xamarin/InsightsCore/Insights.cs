@@ -119,7 +119,7 @@ namespace Xamarin.InsightsCore
         /// <summary>
         /// Gives back a writable copy without null keys or values, so a duration can be added.
         /// </summary>
-        public void SanatizeTrackData(ref IDictionary<string, string> data)
+        public void SanitizeTrackData(ref IDictionary<string, string> data)
         {
             data = data.Where(entry => entry.Key != null && entry.Value != null).ToDictionary(entry => entry.Key, entry => entry.Value);
         }

@@ -691,7 +691,7 @@ namespace Xamarin.InsightsCore
         public void Stop()
         {
             timer.Stop();
-            Device.Core.SanatizeTrackData(ref dataStore);
+            Device.Core.SanitizeTrackData(ref dataStore);
             // The duration is written before the finished check, so a second Stop or Dispose still
             // updates it and then throws TrackAlreadyFired.
             dataStore["X-Xamarin-Duration"] = timer.ElapsedMilliseconds.ToString();
@@ -804,16 +804,16 @@ namespace Xamarin.InsightsCore
         /// </summary>
         public static System.Threading.Tasks.Task GetCompletedTask()
         {
-            var tsc = new System.Threading.Tasks.TaskCompletionSource<object>();
-            tsc.SetResult(null);
-            return tsc.Task;
+            var tcs = new System.Threading.Tasks.TaskCompletionSource<object>();
+            tcs.SetResult(null);
+            return tcs.Task;
         }
 
         public static System.Threading.Tasks.Task<T> GetCompletedTask<T>(T result)
         {
-            var tsc = new System.Threading.Tasks.TaskCompletionSource<T>();
-            tsc.SetResult(result);
-            return tsc.Task;
+            var tcs = new System.Threading.Tasks.TaskCompletionSource<T>();
+            tcs.SetResult(result);
+            return tcs.Task;
         }
     }
 
@@ -847,9 +847,9 @@ namespace Xamarin.InsightsCore
         /// </summary>
         public string LinkedIdentity = "";
 
-        public WebApi(string ApiKey)
+        public WebApi(string apiKey)
         {
-            apiKey = ApiKey;
+            this.apiKey = apiKey;
             journal = new Journal(apiKey);
         }
 
@@ -890,15 +890,15 @@ namespace Xamarin.InsightsCore
         /// The "X-Unhandled-Exception" source also logs a warning; the crash record is then built
         /// with the linked identity.
         /// </summary>
-        public void SubmitException(Exception exception, Insights.Severity warningLevel, string Source = "")
+        public void SubmitException(Exception exception, Insights.Severity warningLevel, string source = "")
         {
-            if (Source == "X-Unhandled-Exception")
+            if (source == "X-Unhandled-Exception")
             {
                 Device.PlatformServices.LogWarning("Unhandled exception: " + exception);
             }
 
             var ex = RawException.GetRawException(LinkedIdentity, exception, warningLevel);
-            ex.Source = Source;
+            ex.Source = source;
             CacheApi("crash", ex.ApiRevision, ex);
         }
 
@@ -907,15 +907,15 @@ namespace Xamarin.InsightsCore
         /// once CacheApi's task is done; after a rotation, that is when the old journal's Close
         /// returns. The continuation starts Save and does not wait for it to finish.
         /// </summary>
-        public System.Threading.Tasks.Task SubmitExceptionAndSave(Exception exception, Insights.Severity warningLevel, string Source = "")
+        public System.Threading.Tasks.Task SubmitExceptionAndSave(Exception exception, Insights.Severity warningLevel, string source = "")
         {
-            if (Source == "X-Unhandled-Exception")
+            if (source == "X-Unhandled-Exception")
             {
                 Device.PlatformServices.LogWarning("Unhandled exception: " + exception);
             }
 
             var ex = RawException.GetRawException(LinkedIdentity, exception, warningLevel);
-            ex.Source = Source;
+            ex.Source = source;
             return CacheApi("crash", ex.ApiRevision, ex).ContinueWith(task => Save());
         }
 

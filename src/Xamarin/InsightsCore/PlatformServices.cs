@@ -108,14 +108,13 @@ namespace Xamarin.InsightsCore
 
 		public DeviceState GetDeviceStateBlocking()
 		{
-			var networkState = GetNetworkState();
 			return new DeviceState {
 				// Can't get this info on this platform
 				Charging = false,
 				BatteryLevel = -1,
 				TotalMemory = -1,
 
-				NetworkState = networkState,
+				NetworkState = GetNetworkState(),
 				MobileOperator = "Unknown",
 				DeviceOrientation = "unknown",
 				FreeSpace = -1,
@@ -129,16 +128,14 @@ namespace Xamarin.InsightsCore
 
 		private void HandleException(object sender, Exception exception)
 		{
-			var newExceptionBuild = new PortableUnhandledExceptionEventArgs {
+			this.UnhandledException.Invoke (sender, new PortableUnhandledExceptionEventArgs {
 				Exception = exception,
-			};
-			this.UnhandledException.Invoke (sender, newExceptionBuild);
+			});
 		}
 
 		private void CurrentDomainOnUnhandledException(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs unhandledExceptionEventArgs)
 		{
-			var exception = unhandledExceptionEventArgs.Exception;
-			this.HandleException(sender, exception);
+			this.HandleException(sender, unhandledExceptionEventArgs.Exception);
 		}
 
 		public bool IsBackgrounded()

@@ -31,8 +31,7 @@ namespace Xamarin.InsightsCore
 
 		public void WebPostString (string endpoint, string json, WebPosterCompression compressionType = WebPosterCompression.GZip)
 		{
-			var baseRequest = WebRequest.Create (endpoint);
-			var request = baseRequest as HttpWebRequest;
+			var request = WebRequest.Create (endpoint) as HttpWebRequest;
 			request.Method = "POST";
 
 			if (!Device.PlatformServices.IsCompressedStreamSupported()) {

@@ -709,8 +709,7 @@ namespace Xamarin.InsightsCore
             // Handler exceptions are swallowed so that a failing listener cannot make Stop throw.
             try
             {
-                var args = new TrackHandleReadyEventArgs(identifier, dataStore);
-                finishedEvent(this, args);
+                finishedEvent(this, new TrackHandleReadyEventArgs(identifier, dataStore));
             }
             catch (Exception)
             {
@@ -1038,9 +1037,7 @@ namespace Xamarin.InsightsCore
         {
             // Maps the library's own CompressionMode to the System.IO.Compression one; any value
             // other than Compress selects decompression.
-            Stream compressionStream = new GZipStream(stream, mode == global::Xamarin.InsightsCore.States.CompressionMode.Compress ? System.IO.Compression.CompressionMode.Compress : System.IO.Compression.CompressionMode.Decompress);
-            
-            return compressionStream;
+            return new GZipStream(stream, mode == global::Xamarin.InsightsCore.States.CompressionMode.Compress ? System.IO.Compression.CompressionMode.Compress : System.IO.Compression.CompressionMode.Decompress);
         }
 
 		/// <summary>
@@ -1125,9 +1122,7 @@ namespace Xamarin.InsightsCore
     {
         public string GetStackTrace(Exception exception)
         {
-            var stackTrace = exception.StackTrace;
-
-            return stackTrace;
+            return exception.StackTrace;
         }
 
         /// <summary>
@@ -1145,8 +1140,7 @@ namespace Xamarin.InsightsCore
 
         public IEnumerable<global::Xamarin.InsightsCore.Json.Log> GatherLogs()
         {
-            var logs = new System.Collections.Generic.List<global::Xamarin.InsightsCore.Json.Log>();
-            return logs;
+            return new System.Collections.Generic.List<global::Xamarin.InsightsCore.Json.Log>();
         }
 
         /// <summary>
@@ -1154,8 +1148,7 @@ namespace Xamarin.InsightsCore
         /// </summary>
         private IEnumerable GatherFrameData(Exception exception)
         {
-            var retval = new System.Collections.Generic.List<IDictionary>();
-            return retval;
+            return new System.Collections.Generic.List<IDictionary>();
         }
 
         /// <summary>
